@@ -3,7 +3,6 @@ using ApplicationSuite.Core.Logging;
 using ApplicationSuite.Data.Database;
 
 using ApplicationSuite.Data.Entities;
-using ApplicationSuite.Data.NhEntities;
 using ApplicationSuite.Data.Session;
 using Castle.MicroKernel.Registration;
 using Castle.MicroKernel.SubSystems.Configuration;
