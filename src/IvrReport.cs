@@ -172,10 +172,9 @@ namespace QME.Data.Plugins
                 case GroupByTimeInterval.Month:
                     return "month";
 
-                // "h" is the SQL Server short name for hour, so None and unknown values group by
-                // hour.
+                // None and unknown values group by hour.
                 default:
-                    return "h";
+                    return "hour";
             }
         }
 
