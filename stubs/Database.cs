@@ -30,9 +30,9 @@ namespace ApplicationSuite.Data.Database
             _logger = logger;
         }
 
-        public DataTable ExecuteQuery(string sql)
+        public DataTable ExecuteQuery(string sql, params SqlParameter[] parameters)
         {
-            return ExecuteQuery(sql, new SqlParameter[0], TimeSpan.FromSeconds(30));
+            return ExecuteQuery(sql, parameters, TimeSpan.FromSeconds(30));
         }
 
         /// <summary>

@@ -111,7 +111,7 @@ namespace QME.API
             private DataTable Query(string sql, params SqlParameter[] parameters)
             {
                 return new LegacyIasDatabaseFactory(new LoggerFactory()).Create().ExecuteQuery(sql,
-                    parameters.Concat(new[] { new SqlParameter("@UserName", _username) }).ToArray(), System.TimeSpan.FromSeconds(30));
+                    parameters.Concat(new[] { new SqlParameter("@UserName", _username) }).ToArray());
             }
         }
     }
@@ -135,7 +135,7 @@ namespace QME.Data
         {
             new LegacyIasDatabaseFactory(new LoggerFactory()).Create().ExecuteQuery(
                 "UPDATE QueueTargets SET Extension = @Extension WHERE UserName = @UserName",
-                new[] { new SqlParameter("@Extension", extension), new SqlParameter("@UserName", username) }, System.TimeSpan.FromSeconds(30));
+                new SqlParameter("@Extension", extension), new SqlParameter("@UserName", username));
         }
     }
 
@@ -145,7 +145,7 @@ namespace QME.Data
         {
             new LegacyIasDatabaseFactory(new LoggerFactory()).Create().ExecuteQuery(
                 "DELETE FROM DistributionListItems WHERE UserName = @UserName",
-                new[] { new SqlParameter("@UserName", username) }, System.TimeSpan.FromSeconds(30));
+                new SqlParameter("@UserName", username));
         }
     }
 }

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Linq;
+using ApplicationSuite.Core.Logging;
+using ApplicationSuite.Data.Database;
 using ApplicationSuite.Data.Entities;
 using Castle.MicroKernel.Registration;
 using Castle.Windsor;
@@ -40,23 +43,9 @@ namespace QME.Data.Plugins.Tests
 
         public WindsorContainer Container { get; private set; }
 
-        public List<object[]> Sql(string sql)
+        public DataTable Sql(string sql)
         {
-            using (var connection = new SqliteConnection(_connectionString))
-            using (var command = connection.CreateCommand())
-            {
-                connection.Open();
-                command.CommandText = sql;
-                var rows = new List<object[]>();
-                using (var reader = command.ExecuteReader())
-                    while (reader.Read())
-                    {
-                        var values = new object[reader.FieldCount];
-                        reader.GetValues(values);
-                        rows.Add(values);
-                    }
-                return rows;
-            }
+            return new IasDatabase(_connectionString, new SvLog("tests")).ExecuteQuery(sql);
         }
 
         /// <summary>The scheduler's part: the first task plug-in that accepts the schedule runs it.</summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Linq;
 using ApplicationSuite.Data.Entities;
 using ApplicationSuite.Data.PluginBases;
@@ -35,8 +36,8 @@ namespace QME.Data.Plugins.Tests
             plugin.Delete(new SvFWUser { username = "carol" });
             _platform.Container.Release(plugin);
 
-            Assert.Equal("alice 299|bob 202", string.Join("|", _platform.Sql("SELECT UserName || ' ' || Extension FROM QueueTargets ORDER BY UserName").Select(r => r[0])));
-            Assert.Equal("alice", string.Join("|", _platform.Sql("SELECT UserName FROM DistributionListItems").Select(r => r[0])));
+            Assert.Equal("alice 299|bob 202", string.Join("|", _platform.Sql("SELECT UserName || ' ' || Extension FROM QueueTargets ORDER BY UserName").Rows.Cast<DataRow>().Select(r => r[0])));
+            Assert.Equal("alice", string.Join("|", _platform.Sql("SELECT UserName FROM DistributionListItems").Rows.Cast<DataRow>().Select(r => r[0])));
         }
 
         [Theory]
