@@ -229,7 +229,8 @@ namespace QME.Data.Plugins
                     .Where(q => q.Type == SvQueueType.Application)
                     .Select(q => "'" + (q.Label ?? "").Replace("'", "''") + "'")
                     .ToList();
-            var strQueues = string.Join(", ", queues);
+            // A user who may see no queue gets IN (NULL), which is valid SQL and matches no call.
+            var strQueues = queues.Count == 0 ? "NULL" : string.Join(", ", queues);
 
             var ret = string.Format(" IN ({0})", strQueues);
 

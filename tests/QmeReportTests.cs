@@ -84,6 +84,7 @@ namespace QME.Data.Plugins.Tests
             Assert.Equal(" IN ('Sales')", Report.GetVisibleQueueForUser(carol));
             Assert.Equal(" IN ('alice')", Report.GetVisibleAgentsForUser(carol, null));
             Assert.Equal(" IN ('201')", Report.GetVisibleExtentionsForUser(carol));
+            Assert.Equal(" IN (NULL)", Report.GetVisibleQueueForUser(QmeApiFactory.GetUserApi("erin", false)));
             var dave = QmeApiFactory.GetUserApi("dave", false);
             Assert.Equal("", Report.GetVisibleQueueForUser(dave) + Report.GetVisibleAgentsForUser(dave, null) + Report.GetVisibleExtentionsForUser(dave));
         }
