@@ -211,7 +211,7 @@ namespace QME.Data.Plugins
                 "    ,IvrCdrIvrServices.[Name] AS [IvrServiceName] " +
                 "    ,CASE WHEN IvrCdr.[Result] = 'NoBehaviourDefined' OR IvrCdr.[Result] = 'ResourcesExhausted' THEN 'Refused' ELSE IvrCdr.[Result] END AS [Outcome] " +
                 "    ,COUNT(*) AS [Count] " +
-                "    ,MAX(IvrCdr.[TotalIvrCallsAtArrival]) AS [IvrServiceUsedLicenses] " +
+                "    ,MAX(IvrCdr.[IvrServiceCallsAtArrival]) AS [IvrServiceUsedLicenses] " +
                 string.Format("   ,AVG(IvrCdr.[Duration]) / {0} AS [AvgDuration] ", SQL_DURATION_TO_SECONDS_RATE) +
                 string.Format("   ,MAX(IvrCdr.[Duration]) / {0} AS [MaxDuration] ", SQL_DURATION_TO_SECONDS_RATE) +
                 "FROM IvrCdr " +
@@ -240,7 +240,7 @@ namespace QME.Data.Plugins
                 "    ,IvrCdrBehaviours.[Name] AS [FirstBehaviourName] " +
                 "    ,CASE WHEN IvrCdr.[Result] = 'NoBehaviourDefined' OR IvrCdr.[Result] = 'ResourcesExhausted' THEN 'Refused' ELSE IvrCdr.[Result] END AS [Outcome] " +
                 "    ,COUNT(*) AS [Count] " +
-                "    ,MAX(IvrCdr.[TotalIvrCallsAtArrival]) AS [IvrServiceUsedLicenses] " +
+                "    ,MAX(IvrCdr.[IvrServiceCallsAtArrival]) AS [IvrServiceUsedLicenses] " +
                 string.Format("   ,AVG(IvrCdr.[Duration]) / {0} AS [AvgDuration] ", SQL_DURATION_TO_SECONDS_RATE) +
                 string.Format("   ,MAX(IvrCdr.[Duration]) / {0} AS [MaxDuration] ", SQL_DURATION_TO_SECONDS_RATE) +
                 "FROM IvrCdr " +
@@ -280,8 +280,8 @@ namespace QME.Data.Plugins
                 "    ,IvrCdr.[LastTransferDestination] " +
                 string.Format("   ,IvrCdr.[LastTransferRingDuration] / {0} AS [LastTransferRingDuration] ", SQL_DURATION_TO_SECONDS_RATE) +
                 "    ,IvrCdr.[LastTransferAttempts] " +
-                "    ,IvrCdr.[TotalIvrCallsAtArrival] AS [IvrServiceUsedLicenses] " +
-                "    ,IvrCdr.[IvrServiceCallsAtArrival] AS [TotalIvrUsedLicenses] " +
+                "    ,IvrCdr.[IvrServiceCallsAtArrival] AS [IvrServiceUsedLicenses] " +
+                "    ,IvrCdr.[TotalIvrCallsAtArrival] AS [TotalIvrUsedLicenses] " +
                 "    ,IvrCdr.[AvailableLicensesAtArrival] AS [AvailableLicenses] " +
                 "    ,IvrCdr.[Iterations] " +
                 "    ,IvrCdr.[PreviousIterationId] " +

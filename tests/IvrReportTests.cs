@@ -19,12 +19,12 @@ namespace QME.Data.Plugins.Tests
             _platform.Sql("INSERT INTO IvrCdrIvrServices VALUES (1, 'Main'), (2, 'Sales line');" +
                           "INSERT INTO IvrCdrBehaviours VALUES ('" + WELCOME + "', 'Welcome', 'Menu', 1), ('" + MENU + "', 'Menu', 'Menu', 1), ('" + QUEUE + "', 'Queue', 'Transfer', 2);" +
                           "INSERT INTO IvrCdrNodes VALUES (1, 'Node A');" +
-                          "INSERT INTO IvrCdr (Id, Start, Duration, Result, IvrCdrNodeId, FirstBehaviourId) VALUES " +
-                          "('i1', '2026-12-01 09:00:00', 25000000, 'Completed', 1, '" + WELCOME + "')," +
-                          "('i2', '2026-12-01 10:00:00', 10000000, 'ResourcesExhausted', 1, '" + MENU + "')," +
-                          "('i3', '2026-12-02 10:00:00', 10000000, 'NoBehaviourDefined', 1, '" + QUEUE + "')," +
-                          "('i4', '2026-12-31 23:30:00', 50000000, 'Completed', 1, '" + WELCOME + "')," +
-                          "('i5', '2026-11-30 23:30:00', 50000000, 'Completed', 1, '" + WELCOME + "');");
+                          "INSERT INTO IvrCdr (Id, Start, Duration, Result, IvrCdrNodeId, FirstBehaviourId, IvrServiceCallsAtArrival, TotalIvrCallsAtArrival) VALUES " +
+                          "('i1', '2026-12-01 09:00:00', 25000000, 'Completed', 1, '" + WELCOME + "', 3, 7)," +
+                          "('i2', '2026-12-01 10:00:00', 10000000, 'ResourcesExhausted', 1, '" + MENU + "', 4, 8)," +
+                          "('i3', '2026-12-02 10:00:00', 10000000, 'NoBehaviourDefined', 1, '" + QUEUE + "', 1, 8)," +
+                          "('i4', '2026-12-31 23:30:00', 50000000, 'Completed', 1, '" + WELCOME + "', 2, 5)," +
+                          "('i5', '2026-11-30 23:30:00', 50000000, 'Completed', 1, '" + WELCOME + "', 9, 9);");
         }
 
         public void Dispose()
@@ -56,12 +56,12 @@ namespace QME.Data.Plugins.Tests
             summary.Parameters["bShowDetails"] = "true";
 
             Assert.True(_platform.Run(summary));
-            Assert.Equal("1,Main,Completed,2,3.75;1,Main,Refused,1,1;2,Sales line,Refused,1,1",
-                Rows(summary, "IvrServiceAndResultDataSet", "IvrServiceId", "IvrServiceName", "Outcome", "Count", "AvgDuration"));
-            Assert.Equal("1,Welcome,Completed,2;1,Menu,Refused,1 | 1,Welcome,Completed,2;1,Menu,Refused,1 | 2,Queue,Refused,1",
-                Rows(summary, "IvrServiceBehaviourAndResultDataSet", "IvrServiceId", "FirstBehaviourName", "Outcome", "Count"));
-            Assert.Equal("i1,Completed,;i4,Completed, | i2,Refused,ResourcesExhausted | i1,Completed,;i4,Completed, | i2,Refused,ResourcesExhausted | i3,Refused,NoBehaviourDefined",
-                Rows(summary, "IvrCdrDataSet", "Id", "Outcome", "RefusedReason"));
+            Assert.Equal("1,Main,Completed,2,3.75,3;1,Main,Refused,1,1,4;2,Sales line,Refused,1,1,1",
+                Rows(summary, "IvrServiceAndResultDataSet", "IvrServiceId", "IvrServiceName", "Outcome", "Count", "AvgDuration", "IvrServiceUsedLicenses"));
+            Assert.Equal("1,Welcome,Completed,2,3;1,Menu,Refused,1,4 | 1,Welcome,Completed,2,3;1,Menu,Refused,1,4 | 2,Queue,Refused,1,1",
+                Rows(summary, "IvrServiceBehaviourAndResultDataSet", "IvrServiceId", "FirstBehaviourName", "Outcome", "Count", "IvrServiceUsedLicenses"));
+            Assert.Equal("i1,Completed,,3,7;i4,Completed,,2,5 | i2,Refused,ResourcesExhausted,4,8 | i1,Completed,,3,7;i4,Completed,,2,5 | i2,Refused,ResourcesExhausted,4,8 | i3,Refused,NoBehaviourDefined,1,8",
+                Rows(summary, "IvrCdrDataSet", "Id", "Outcome", "RefusedReason", "IvrServiceUsedLicenses", "TotalIvrUsedLicenses"));
 
             var withoutDetails = Summary(new string[0], new string[0], new string[0], new string[0]);
             Assert.True(_platform.Run(withoutDetails));
