@@ -464,29 +464,29 @@ namespace QME.Data.Plugins
                 whereClauseParameters.Add(new SqlParameter("@To", SqlDbType.DateTime) {Value = dEnd.AddDays(1)});
             }
 
-            int iTmp;
-            Guid gTmp;
+            int serviceId;
+            Guid behaviourId;
 
             // This value adds no condition text. It is used only as @sFilterByApps by the
             // busy-channels script, which fails if the parameter is missing.
             if (filterBuilder.HasCondition(FILTER_TYPE_FILTERBYAPPS))
             {
-                string tmp = filterBuilder.GetCondition(FILTER_TYPE_FILTERBYAPPS, exactCompare: true, caseSensitive: false);
-                whereClauseParameters.Add(new SqlParameter("@sFilterByApps", SqlDbType.VarChar) { Value = tmp });
+                string filterByApps = filterBuilder.GetCondition(FILTER_TYPE_FILTERBYAPPS, exactCompare: true, caseSensitive: false);
+                whereClauseParameters.Add(new SqlParameter("@sFilterByApps", SqlDbType.VarChar) { Value = filterByApps });
             }
 
             // The id conditions are set per subreport. If a value cannot be parsed, including null
             // or empty, that condition is left out instead of causing an error.
-            if (Int32.TryParse(filterBuilder.GetCondition(FILTER_TYPE_SERVICE_ID, exactCompare: true, caseSensitive: false), out iTmp))
+            if (Int32.TryParse(filterBuilder.GetCondition(FILTER_TYPE_SERVICE_ID, exactCompare: true, caseSensitive: false), out serviceId))
             {
                 whereClauseParts.Add("IvrCdrIvrServices.[Id] = @ServiceId");
-                whereClauseParameters.Add(new SqlParameter("@ServiceId", SqlDbType.Int) { Value = iTmp });
+                whereClauseParameters.Add(new SqlParameter("@ServiceId", SqlDbType.Int) { Value = serviceId });
             }
 
-            if (Guid.TryParse(filterBuilder.GetCondition(FILTER_TYPE_BEHAVIOUR_ID, exactCompare: true, caseSensitive: false), out gTmp))
+            if (Guid.TryParse(filterBuilder.GetCondition(FILTER_TYPE_BEHAVIOUR_ID, exactCompare: true, caseSensitive: false), out behaviourId))
             {
                 whereClauseParts.Add("IvrCdrBehaviours.[Id] = @BehaviourId");
-                whereClauseParameters.Add(new SqlParameter("@BehaviourId", SqlDbType.UniqueIdentifier) { Value = gTmp });
+                whereClauseParameters.Add(new SqlParameter("@BehaviourId", SqlDbType.UniqueIdentifier) { Value = behaviourId });
             }
 
             var serviceList = filterBuilder.GetConditionList(FILTER_TYPE_SERVICES);
@@ -636,11 +636,11 @@ namespace QME.Data.Plugins
                     outcomeList.Select(elem => GetFilterValueDescription(messageSource, "outcome_", elem))));
             }
 
-            var RefusedReasonList = reportFilterBuilder.GetConditionList(IvrReport.FILTER_TYPE_REFUSEDRSN);
-            if (RefusedReasonList.Count > 0)
+            var refusedReasonList = reportFilterBuilder.GetConditionList(IvrReport.FILTER_TYPE_REFUSEDRSN);
+            if (refusedReasonList.Count > 0)
             {
                 ret += string.Format(", {0} {1}", messageSource.GetById("ReportFilterPane_FilterDescription_RefusedRsn"), string.Join(", ",
-                        RefusedReasonList.Select(elem => GetFilterValueDescription(messageSource, "refuse_", elem))));
+                        refusedReasonList.Select(elem => GetFilterValueDescription(messageSource, "refuse_", elem))));
             }
             ret = ret.TrimStart().TrimStart(',');
             return ret;
