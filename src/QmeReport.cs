@@ -76,25 +76,25 @@ namespace QME.Data.Plugins
 
             if (reportFilterBuilder.GetPeriodValues(out dStart, out dEnd)) ret = string.Format(messageSource.GetById("ReportFilterPane_FilterDescription_DatePart"), dStart.ToString("dd/MM/yyyy"), dEnd.ToString("dd/MM/yyyy"));
 
-            string strQueues = reportFilterBuilder.GetCondition(FILTER_TYPE_QUEUES, true, true);
+            string strValues = reportFilterBuilder.GetCondition(FILTER_TYPE_QUEUES, true, true);
 
-            if (strQueues.IsNotNullOrEmpty()) ret += ", " + messageSource.GetById("ReportFilterPane_FilterDescription_QueuePart") + " " + strQueues.Replace("N'", "").Replace("'", "");
+            if (strValues.IsNotNullOrEmpty()) ret += ", " + messageSource.GetById("ReportFilterPane_FilterDescription_QueuePart") + " " + strValues.Replace("N'", "").Replace("'", "");
 
-            strQueues = reportFilterBuilder.GetCondition(FILTER_TYPE_AGENTS, true, true);
+            strValues = reportFilterBuilder.GetCondition(FILTER_TYPE_AGENTS, true, true);
 
-            if (strQueues.IsNotNullOrEmpty()) ret += ", " + messageSource.GetById("ReportFilterPane_FilterDescription_AgentsPart") + " " + strQueues.Replace("N'", "").Replace("'", "");
+            if (strValues.IsNotNullOrEmpty()) ret += ", " + messageSource.GetById("ReportFilterPane_FilterDescription_AgentsPart") + " " + strValues.Replace("N'", "").Replace("'", "");
 
-            strQueues = reportFilterBuilder.GetCondition(FILTER_TYPE_EXTENSIONS, true, true);
+            strValues = reportFilterBuilder.GetCondition(FILTER_TYPE_EXTENSIONS, true, true);
 
-            if (strQueues.IsNotNullOrEmpty()) ret += ", " + messageSource.GetById("ReportFilterPane_FilterDescription_ExtensionsPart") + " " + strQueues.Replace("N'", "").Replace("'", "");
+            if (strValues.IsNotNullOrEmpty()) ret += ", " + messageSource.GetById("ReportFilterPane_FilterDescription_ExtensionsPart") + " " + strValues.Replace("N'", "").Replace("'", "");
 
-            strQueues = reportFilterBuilder.GetCondition(FILTER_TYPE_CLASSIFICATIONS, true, true);
+            strValues = reportFilterBuilder.GetCondition(FILTER_TYPE_CLASSIFICATIONS, true, true);
 
-            if (strQueues.IsNotNullOrEmpty()) ret += ", " + messageSource.GetById("ReportFilterPane_FilterDescription_ClassificationPart") + " " + strQueues.Replace("N'", "").Replace("'", "");
+            if (strValues.IsNotNullOrEmpty()) ret += ", " + messageSource.GetById("ReportFilterPane_FilterDescription_ClassificationPart") + " " + strValues.Replace("N'", "").Replace("'", "");
 
-            strQueues = reportFilterBuilder.GetCondition(FILTER_TYPE_TERMINATIONS, true, true);
+            strValues = reportFilterBuilder.GetCondition(FILTER_TYPE_TERMINATIONS, true, true);
 
-            if (strQueues.IsNotNullOrEmpty()) ret += ", " + messageSource.GetById("ReportFilterPane_FilterDescription_TerminationPart") + " " + strQueues.Replace("N'", "").Replace("'", "");
+            if (strValues.IsNotNullOrEmpty()) ret += ", " + messageSource.GetById("ReportFilterPane_FilterDescription_TerminationPart") + " " + strValues.Replace("N'", "").Replace("'", "");
 
             ret = ret.TrimStart().TrimStart(new char[] { ',' });
 
@@ -213,9 +213,9 @@ namespace QME.Data.Plugins
                     .ToList();
             if (targets.Count == 0) return string.Empty;
 
-            var strAgents = string.Join(", ", targets);
+            var strExtensions = string.Join(", ", targets);
 
-            var ret = string.Format(" IN ({0})", strAgents);
+            var ret = string.Format(" IN ({0})", strExtensions);
 
             return ret;
         }
