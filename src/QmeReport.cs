@@ -156,9 +156,7 @@ namespace QME.Data.Plugins
 
                 if (terminations.IsNotNullOrEmpty()) strCondition += " AND TerminationReason " + terminations;
 
-                var returnedSQL = string.Format("Select * from qmecdr where {0} AND QueueType = 'PFIFO'", strCondition);
-
-                return returnedSQL;
+                return string.Format("Select * from qmecdr where {0} AND QueueType = 'PFIFO'", strCondition);
             }
             else
             {
@@ -197,9 +195,7 @@ namespace QME.Data.Plugins
 
             var strAgents = string.Join(", ", targets);
 
-            var ret = string.Format(" IN ({0})", strAgents);
-
-            return ret;
+            return string.Format(" IN ({0})", strAgents);
         }
 
         public string GetVisibleExtentionsForUser(IQmeUserDependentApi api)
@@ -215,9 +211,7 @@ namespace QME.Data.Plugins
 
             var strExtensions = string.Join(", ", targets);
 
-            var ret = string.Format(" IN ({0})", strExtensions);
-
-            return ret;
+            return string.Format(" IN ({0})", strExtensions);
         }
 
         public string GetVisibleQueueForUser(IQmeUserDependentApi api)
@@ -232,9 +226,7 @@ namespace QME.Data.Plugins
             // A user who may see no queue gets IN (NULL), which is valid SQL and matches no call.
             var strQueues = queues.Count == 0 ? "NULL" : string.Join(", ", queues);
 
-            var ret = string.Format(" IN ({0})", strQueues);
-
-            return ret;
+            return string.Format(" IN ({0})", strQueues);
         }
 
         protected override DirectoryInfo GetOutputPath()
